@@ -229,7 +229,7 @@ public sealed class FigmaRunner
         var tokensPath = Path.Combine(workDir, "tokens.json");
 
         // The match percentage comes only from the final "result" text; if the CLI never emits a
-        // result event, or its wording has neither pattern, matchPercent is null in the done
+        // result event, or its wording has neither pattern, match_percent is null in the done
         // payload.
         var matchPct = TryReadMatchFromLog(resultText);
 
@@ -238,18 +238,18 @@ public sealed class FigmaRunner
         // wrote no tokens.json.
         var payload = new
         {
-            path = workDir,
+            output_dir = workDir,
             framework,
-            sessionId,
-            index = File.Exists(indexPath) ? indexPath : null,
-            render = File.Exists(renderPath) ? renderPath : null,
-            source = File.Exists(sourcePath) ? sourcePath : null,
-            diff = File.Exists(diffPath) ? diffPath : null,
+            session_id = sessionId,
+            index_html = File.Exists(indexPath) ? indexPath : null,
+            render_png = File.Exists(renderPath) ? renderPath : null,
+            source_png = File.Exists(sourcePath) ? sourcePath : null,
+            diff_png = File.Exists(diffPath) ? diffPath : null,
             tokens = File.Exists(tokensPath) ? tokensPath : null,
-            matchPercent = matchPct,
-            cost,
-            inputTokens,
-            outputTokens,
+            match_percent = matchPct,
+            cost_usd = cost,
+            input_tokens = inputTokens,
+            output_tokens = outputTokens,
         };
 
         // This "done" event is always the last one yielded, even when the CLI produced no result,

@@ -25,5 +25,5 @@ public sealed record BuildEvent(
     string Type,
     string Text,
     string? Framework = null,
-    string? OutputDir = null,
+    string? WorkDir = null,
     string? SessionId = null);

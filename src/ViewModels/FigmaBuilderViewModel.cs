@@ -334,7 +334,7 @@ internal sealed partial class FigmaBuilderViewModel : ObservableObject
                 FileUrl: FileUrl,
                 NodeId: NodeId,
                 Framework: Framework,
-                OutputDir: OutputDirectory,
+                OutputDirectory: OutputDirectory,
                 MatchTarget: MatchTarget,
                 Hints: Hints);
 
