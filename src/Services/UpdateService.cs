@@ -26,6 +26,14 @@ public static class UpdateService
     private const string DownloadUrl =
         "https://downloads.example/" + ArtifactName;
 
+    /// <summary>
+    /// PRINEVIO_UPDATE_URL, when set, takes the place of the scheme and host of both addresses.
+    /// </summary>
+    private static string At(string url) =>
+        Environment.GetEnvironmentVariable("PRINEVIO_UPDATE_URL") is { Length: > 0 } host
+            ? host.TrimEnd('/') + new Uri(url).AbsolutePath
+            : url;
+
     public sealed record Manifest(string Version, string GitSha, string Sha256,
                                   long Size, string UploadedAt);
 
@@ -35,7 +43,7 @@ public static class UpdateService
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-            var body = await http.GetStringAsync(ManifestUrl, ct);
+            var body = await http.GetStringAsync(At(ManifestUrl), ct);
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
             // A missing or false "available" flag means the slot has no release, reported as null
@@ -82,7 +90,7 @@ public static class UpdateService
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
             // ResponseHeadersRead streams the body into the file instead of buffering the whole
             // zip in memory first.
-            using (var resp = await http.GetAsync(DownloadUrl, HttpCompletionOption.ResponseHeadersRead, ct))
+            using (var resp = await http.GetAsync(At(DownloadUrl), HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 resp.EnsureSuccessStatusCode();
                 await using var fs = File.Create(zipPath);
