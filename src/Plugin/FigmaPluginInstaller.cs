@@ -121,7 +121,7 @@ internal sealed class FigmaPluginInstaller
             PrineVio.Services.FigmaLog.Info("[figma-plugin] " + s);
         }
 
-        var proc = new Process
+        using var proc = new Process
         {
             StartInfo = new ProcessStartInfo
             {

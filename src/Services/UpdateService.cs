@@ -80,10 +80,11 @@ public static class UpdateService
         FigmaLog.Info($"[update] current={currentVer} manifest={manifest.Version}@{manifest.GitSha}");
 
         // A fresh GUID directory per run keeps concurrent or leftover upgrades from sharing a
-        // staging tree; the swap script deletes it afterwards.
+        // staging tree; the swap script deletes it afterwards, a failed run before it starts.
         var stage = Path.Combine(Path.GetTempPath(), $"PrineVio-update-{Guid.NewGuid():N}");
         Directory.CreateDirectory(stage);
         var zipPath = Path.Combine(stage, ArtifactName);
+        var swapStarted = false;
 
         try
         {
@@ -122,6 +123,7 @@ public static class UpdateService
             var installDir = Path.GetDirectoryName(Environment.ProcessPath!)
                 ?? throw new InvalidOperationException("Can't resolve install dir");
             WriteSwapScript(installDir, extractDir);
+            swapStarted = true;
             // Zero means only that the swap script was launched; the copy and relaunch happen
             // after this process exits and report nothing back.
             return 0;   // the swap script copies the staged files and relaunches
@@ -131,6 +133,10 @@ public static class UpdateService
             Console.Error.WriteLine("[update] failed: " + ex.Message);
             return 3;
         }
+        finally
+        {
+            if (!swapStarted) Directory.Delete(stage, recursive: true);
+        }
     }
 
     private static void WriteSwapScript(string installDir, string stagedDir)
@@ -139,6 +145,8 @@ public static class UpdateService
         var script = Path.Combine(Path.GetTempPath(), $"PrineVio-swap-{Guid.NewGuid():N}.bat");
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        // cmd reads the lines after this one as UTF-8, so paths with non-ASCII characters stay whole.
+        sb.AppendLine("chcp 65001 >nul");
         // Three pings take about two seconds, giving this process time to exit and release its
         // files before xcopy overwrites them.
         sb.AppendLine("ping -n 3 127.0.0.1 >nul");   // let the running instance exit
@@ -150,7 +158,7 @@ public static class UpdateService
         // The script deletes itself last; cmd has already read the file, so the final line still
         // runs.
         sb.AppendLine($"del /q \"{script}\"");
-        File.WriteAllText(script, sb.ToString(), Encoding.ASCII);
+        File.WriteAllText(script, sb.ToString(), new UTF8Encoding(false));
 
         Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
         {

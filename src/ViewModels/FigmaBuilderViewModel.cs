@@ -320,6 +320,7 @@ internal sealed partial class FigmaBuilderViewModel : ObservableObject
         LastIndexHtml = null;
         LastMatchText = null;
         LastSessionId = null;
+        LastOutputDir = null;
         CanRefine = false;
         PreviewUrl = null;
 

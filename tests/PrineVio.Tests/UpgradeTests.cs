@@ -10,11 +10,14 @@ namespace PrineVio.Tests;
 /// </summary>
 public class UpgradeTests
 {
+    // The temp folder has a non-ASCII name, as under a user name with accents.
+    private const string TempFolder = "tmp-Zoë";
+
     private static Sandbox UpgradeBox(string updateUrl)
     {
         var box = new Sandbox();
-        Directory.CreateDirectory(Path.Combine(box.Home, "tmp"));
-        box.Environment["TMPDIR"] = Path.Combine(box.Home, "tmp");
+        Directory.CreateDirectory(Path.Combine(box.Home, TempFolder));
+        box.Environment["TMPDIR"] = Path.Combine(box.Home, TempFolder);
         box.Environment["PATH"] = Sandbox.Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
         box.Environment["PRINEVIO_UPDATE_URL"] = updateUrl;
         return box;
@@ -39,10 +42,10 @@ public class UpgradeTests
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("manifest=9.8.7@", File.ReadAllText(Path.Combine(box.AppDataDir, "app.log")));
-            var stage = Assert.Single(Directory.GetDirectories(Path.Combine(box.Home, "tmp"), "PrineVio-update-*"));
+            var stage = Assert.Single(Directory.GetDirectories(Path.Combine(box.Home, TempFolder), "PrineVio-update-*"));
             var extracted = Path.Combine(stage, "extracted");
             Assert.Equal("next release", File.ReadAllText(Path.Combine(extracted, "PrineVio.txt")));
-            var script = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(box.Home, "tmp"), "PrineVio-swap-*.bat")));
+            var script = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(box.Home, TempFolder), "PrineVio-swap-*.bat")));
             Assert.Contains($"xcopy /e /y /q \"{extracted}\\*\" \"{AppContext.BaseDirectory.TrimEnd('/')}\\\"", script);
         }
         finally
