@@ -52,7 +52,7 @@ internal sealed class FigmaPluginInstaller
         // Step 1: register the marketplace. Output saying it's already
         // added/exists counts as success.
         PrineVio.Services.FigmaLog.Scope("install",
-            "step 1/2: plugin marketplace add anthropics/claude-plugins-official");
+            $"step 1/2: plugin marketplace add {MarketplaceSource}");
         var (mpOk, mpOut) = await RunAsync(
             $"plugin marketplace add {MarketplaceSource}",
             onLog, ct);

@@ -30,14 +30,14 @@ internal sealed class FigmaPluginStatus
                 if (root.ValueKind == JsonValueKind.Object)
                 {
                     // Only the property's presence counts here; its value is never inspected.
-                    if (root.TryGetProperty("claude-plugins-official", out _))
+                    if (root.TryGetProperty(FigmaPluginInstaller.MarketplaceName, out _))
                     {
                         mkt = true;
                     }
                     else if (root.TryGetProperty("marketplaces", out var arr) && arr.ValueKind == JsonValueKind.Array)
                     {
                         foreach (var m in arr.EnumerateArray())
-                            if ((m.TryGetProperty("name", out var n) ? n.GetString() : null) == "claude-plugins-official") { mkt = true; break; }
+                            if ((m.TryGetProperty("name", out var n) ? n.GetString() : null) == FigmaPluginInstaller.MarketplaceName) { mkt = true; break; }
                     }
                 }
             }
@@ -54,7 +54,7 @@ internal sealed class FigmaPluginStatus
                 using var doc = JsonDocument.Parse(File.ReadAllText(instPath));
                 var root = doc.RootElement;
                 if (root.TryGetProperty("plugins", out var plugins) &&
-                    plugins.TryGetProperty("figma@claude-plugins-official", out var arr) &&
+                    plugins.TryGetProperty(FigmaPluginInstaller.PluginSpec, out var arr) &&
                     arr.ValueKind == JsonValueKind.Array)
                 {
                     // Only the first entry of the array is read, so later installs of the same

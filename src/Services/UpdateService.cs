@@ -22,7 +22,7 @@ public static class UpdateService
     private const string Slot = "windows-figma";
     private const string ArtifactName = "PrineVio-Windows.zip";
     private const string ManifestUrl =
-        "https://updates.example/dev-release/windows-figma/info";
+        "https://updates.example/dev-release/" + Slot + "/info";
     private const string DownloadUrl =
         "https://downloads.example/" + ArtifactName;
 
