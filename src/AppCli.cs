@@ -21,7 +21,7 @@ namespace PrineVio;
 /// </summary>
 internal static class AppCli
 {
-    public static async System.Threading.Tasks.Task<int> RunAsync(string[] args)
+    public static async Task<int> RunAsync(string[] args)
     {
         // The scan starts at index 1, so args[0] is never taken as the mode. Only the first
         // --figma-* flag counts, and any later --figma-* flag is just ignored as an option.
@@ -219,12 +219,12 @@ internal static class AppCli
 
                     outDir ??= DefaultOutputDir();
                     framework ??= "html-css";
-                    var req = new BuildRequest(file!, node!, framework!, outDir, matchTarget, hints);
+                    var req = new BuildRequest(file, node, framework, outDir, matchTarget, hints);
 
                     // --also-react adds a second React build only when the primary framework is
                     // not already "react". That avoids building React twice.
                     var stream = (alsoReact && framework != "react")
-                        ? runner.BuildMultiAsync(req, new[] { framework!, "react" })
+                        ? runner.BuildMultiAsync(req, new[] { framework, "react" })
                         : runner.BuildAsync(req);
                     await foreach (var evt in stream)
                     {
@@ -244,7 +244,7 @@ internal static class AppCli
                         return 2;
                     }
                     outDir ??= DefaultOutputDir();
-                    await foreach (var evt in runner.ExtractTokensAsync(file!, node!, outDir))
+                    await foreach (var evt in runner.ExtractTokensAsync(file, node, outDir))
                     {
                         if (evt.Type == "done")
                             Console.Out.WriteLine(evt.Text);
@@ -261,7 +261,7 @@ internal static class AppCli
                         WriteJson(new { error = "--figma-refine requires --session <id> --out <build-dir> --text \"describe the change\" [--target 95]" });
                         return 2;
                     }
-                    await foreach (var evt in runner.RefineAsync(session!, text!, outDir!, matchTarget))
+                    await foreach (var evt in runner.RefineAsync(session, text, outDir, matchTarget))
                     {
                         if (evt.Type == "done")
                             Console.Out.WriteLine(evt.Text);
@@ -296,7 +296,7 @@ internal static class AppCli
     /// Example: with a profile of C:\Users\me this yields C:\Users\me\PrineVio\builds.
     /// </summary>
     private static string DefaultOutputDir() =>
-        System.IO.Path.Combine(
+        Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             "PrineVio",
             "builds");

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using PrineVio.Services;
 
 namespace PrineVio.Plugin;
 
@@ -33,7 +34,7 @@ internal sealed class FigmaPluginInstaller
         Action<string> onLog,
         CancellationToken ct = default)
     {
-        PrineVio.Services.FigmaLog.Scope("install",
+        FigmaLog.Scope("install",
             $"EnsureInstalledAsync start  claudeBin={_claudeBinaryPath}  configDir={_claudeConfigDir}");
 
         // Checked first so a missing binary yields a clear log line rather than a process start
@@ -42,7 +43,7 @@ internal sealed class FigmaPluginInstaller
         {
             var msg = $"[figma-plugin] ERROR: Claude binary missing at {_claudeBinaryPath}";
             onLog(msg);
-            PrineVio.Services.FigmaLog.Error(msg);
+            FigmaLog.Error(msg);
             return false;
         }
 
@@ -51,7 +52,7 @@ internal sealed class FigmaPluginInstaller
 
         // Step 1: register the marketplace. Output saying it's already
         // added/exists counts as success.
-        PrineVio.Services.FigmaLog.Scope("install",
+        FigmaLog.Scope("install",
             $"step 1/2: plugin marketplace add {MarketplaceSource}");
         var (mpOk, mpOut) = await RunAsync(
             $"plugin marketplace add {MarketplaceSource}",
@@ -65,12 +66,12 @@ internal sealed class FigmaPluginInstaller
             // Don't bail yet — continue; the install step is the authority.
             const string mpFail = "[figma-plugin] marketplace add failed — continuing in case it's already registered.";
             onLog(mpFail);
-            PrineVio.Services.FigmaLog.Warn(mpFail);
+            FigmaLog.Warn(mpFail);
         }
 
         // Step 2: install the plugin. If "already installed" is in the
         // output, that's success too.
-        PrineVio.Services.FigmaLog.Scope("install",
+        FigmaLog.Scope("install",
             $"step 2/2: plugin install {PluginSpec}");
         var (inOk, inOut) = await RunAsync(
             $"plugin install {PluginSpec}",
@@ -83,13 +84,13 @@ internal sealed class FigmaPluginInstaller
         {
             const string inFail = "[figma-plugin] install failed.";
             onLog(inFail);
-            PrineVio.Services.FigmaLog.Error(inFail);
+            FigmaLog.Error(inFail);
             return false;
         }
 
         var done = alreadyInstalled ? "[figma-plugin] already installed" : "[figma-plugin] install OK";
         onLog(done);
-        PrineVio.Services.FigmaLog.Info(done);
+        FigmaLog.Info(done);
         return true;
     }
 
@@ -111,14 +112,14 @@ internal sealed class FigmaPluginInstaller
         Action<string> onLog,
         CancellationToken ct)
     {
-        PrineVio.Services.FigmaLog.Scope("cli", $"spawn: {_claudeBinaryPath} {args}");
+        FigmaLog.Scope("cli", $"spawn: {_claudeBinaryPath} {args}");
         var combined = new StringBuilder();
 
         void push(string s)
         {
             combined.AppendLine(s);
             // Mirror plugin-install output into the persistent log.
-            PrineVio.Services.FigmaLog.Info("[figma-plugin] " + s);
+            FigmaLog.Info("[figma-plugin] " + s);
         }
 
         using var proc = new Process
@@ -160,12 +161,12 @@ internal sealed class FigmaPluginInstaller
         {
             var crash = $"[figma-plugin] ERROR: {ex.Message}";
             onLog(crash);
-            PrineVio.Services.FigmaLog.Error(crash, ex);
+            FigmaLog.Error(crash, ex);
             // Output gathered before the failure is still returned for the caller to inspect.
             return (false, combined.ToString());
         }
 
-        PrineVio.Services.FigmaLog.Scope("cli",
+        FigmaLog.Scope("cli",
             $"exit={proc.ExitCode}");
         // Only a zero exit code counts as success; callers add the text-based exceptions.
         return (proc.ExitCode == 0, combined.ToString());

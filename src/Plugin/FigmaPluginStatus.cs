@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using PrineVio.Services;
 namespace PrineVio.Plugin;
 internal sealed record FigmaStatus(bool MarketplaceReady, bool PluginInstalled, string Version, string InstallPath);
 /// <summary>
@@ -14,7 +15,7 @@ internal sealed class FigmaPluginStatus
         _claudeConfigDir = claudeConfigDir;
     }
     public Task<FigmaStatus> QueryAsync(CancellationToken ct = default) {
-        Services.FigmaLog.Scope("status","QueryAsync configDir="+_claudeConfigDir);
+        FigmaLog.Scope("status","QueryAsync configDir="+_claudeConfigDir);
         // 1) Marketplace known?
         var mktPath = Path.Combine(_claudeConfigDir, "plugins", "known_marketplaces.json");
         // Any missing file, unreadable file or malformed JSON leaves this false, because the catch
@@ -76,7 +77,7 @@ internal sealed class FigmaPluginStatus
         // Version and InstallPath can still be null here despite the non-nullable record fields,
         // so callers must check PluginInstalled first.
         var st = new FigmaStatus(mkt, installed, version!, ipath!);
-        PrineVio.Services.FigmaLog.Scope("status", $"result: marketplace={st.MarketplaceReady} installed={st.PluginInstalled} version={st.Version}");
+        FigmaLog.Scope("status", $"result: marketplace={st.MarketplaceReady} installed={st.PluginInstalled} version={st.Version}");
         // Work is synchronous; the token is never observed.
         return Task.FromResult(st);
     }

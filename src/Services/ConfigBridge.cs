@@ -103,7 +103,7 @@ public sealed class ConfigBridge
         // also yields the fallback.
         if (!root.TryGetProperty(name, out var prop) || prop.ValueKind != JsonValueKind.String)
             return fallback;
-        return string.IsNullOrEmpty(prop.GetString()) ? fallback! : prop.GetString()!;
+        return string.IsNullOrEmpty(prop.GetString()) ? fallback : prop.GetString()!;
     }
 
     private static string? StringOrNull(JsonElement root, string name)

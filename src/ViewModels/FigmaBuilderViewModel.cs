@@ -295,8 +295,7 @@ internal sealed partial class FigmaBuilderViewModel : ObservableObject
     {
         if (IsBusy) return;
 
-        const string vmTag = "vm";
-        FigmaLog.Scope(vmTag, $"Build clicked  framework={Framework}  " +
+        FigmaLog.Scope("vm", $"Build clicked  framework={Framework}  " +
             $"alsoReact={AlsoBuildReact}  target={MatchTarget}  hintsLen={Hints?.Length ?? 0}  " +
             $"file={FileUrl}  node={NodeId}");
 
@@ -373,8 +372,7 @@ internal sealed partial class FigmaBuilderViewModel : ObservableObject
     {
         if (IsBusy) return;
 
-        const string vmTag = "vm";
-        FigmaLog.Scope(vmTag, "Extract tokens clicked  file=" + FileUrl + "  node=" + NodeId);
+        FigmaLog.Scope("vm", "Extract tokens clicked  file=" + FileUrl + "  node=" + NodeId);
 
         if (!IsPluginInstalled)
         {
@@ -417,8 +415,7 @@ internal sealed partial class FigmaBuilderViewModel : ObservableObject
     {
         if (IsBusy) return;
 
-        const string vmTag = "vm";
-        FigmaLog.Scope(vmTag, $"Refine clicked  sessionId={LastSessionId}  outputDir={LastOutputDir}  textLen={RefinementText?.Length ?? 0}");
+        FigmaLog.Scope("vm", $"Refine clicked  sessionId={LastSessionId}  outputDir={LastOutputDir}  textLen={RefinementText?.Length ?? 0}");
 
         // Refine continues an earlier assistant session in the same output folder, so both values
         // must come from a completed build or a selected history entry.
@@ -496,9 +493,8 @@ internal sealed partial class FigmaBuilderViewModel : ObservableObject
                     if (!string.IsNullOrEmpty(ev.SessionId)) LastSessionId = ev.SessionId;
                     break;
                 case "done":
-                    var doneJson = ev.Text;
-                    AppendLog("[done] " + doneJson);
-                    PopulateResult(doneJson);
+                    AppendLog("[done] " + ev.Text);
+                    PopulateResult(ev.Text);
                     break;
             }
         }
