@@ -115,7 +115,7 @@ internal sealed class FigmaPluginInstaller
         FigmaLog.Scope("cli", $"spawn: {_claudeBinaryPath} {args}");
         var combined = new StringBuilder();
 
-        void push(string s)
+        void Push(string s)
         {
             combined.AppendLine(s);
             // Mirror plugin-install output into the persistent log.
@@ -145,8 +145,8 @@ internal sealed class FigmaPluginInstaller
 
         // stdout and stderr feed the same buffer, so the "already ..." phrase checks see either
         // stream; lines from the two may interleave out of order.
-        proc.OutputDataReceived += (_, e) => { if (e.Data is not null) push(e.Data); };
-        proc.ErrorDataReceived  += (_, e) => { if (e.Data is not null) push(e.Data); };
+        proc.OutputDataReceived += (_, e) => { if (e.Data is not null) Push(e.Data); };
+        proc.ErrorDataReceived  += (_, e) => { if (e.Data is not null) Push(e.Data); };
 
         try
         {

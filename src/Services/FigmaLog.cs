@@ -36,7 +36,7 @@ public static class FigmaLog
     private static void Write(string level, string msg, Exception? ex = null)
     {
         string ts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-        string one = ex is null
+        string line = ex is null
             ? $"[{ts}] {level} {msg}"
             : $"[{ts}] {level} {msg}\n{ex}";
 
@@ -61,7 +61,7 @@ public static class FigmaLog
                     }
                 }
                 catch { }
-                File.AppendAllText(LogPath, one + Environment.NewLine, System.Text.Encoding.UTF8);
+                File.AppendAllText(LogPath, line + Environment.NewLine, System.Text.Encoding.UTF8);
             }
         }
         catch
@@ -71,6 +71,6 @@ public static class FigmaLog
 
         // Raised outside the lock and even when the file write failed, so a live view still gets
         // the line; subscriber exceptions are swallowed.
-        try { LineAdded?.Invoke(one); } catch { }
+        try { LineAdded?.Invoke(line); } catch { }
     }
 }

@@ -283,10 +283,10 @@ public sealed class FigmaRunner
     {
         // Every character outside letters, digits, '-' and '_' becomes '_', e.g. "12:34" gives
         // "12_34"; distinct ids can therefore map to the same folder.
-        var sb = new string(s.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
+        var slug = new string(s.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
         // An all-whitespace id yields only underscores, which is not blank, so "node" is used only
         // for an empty input.
-        return string.IsNullOrWhiteSpace(sb) ? "node" : sb;
+        return string.IsNullOrWhiteSpace(slug) ? "node" : slug;
     }
 
     private static string Truncate(string? s, int n)
